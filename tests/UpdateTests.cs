@@ -29,9 +29,9 @@ namespace dlss_updater.Tests
                 string dlssSha256 = WriteReleaseDll("v310.2.1", "nvngx_dlss.dll", "310.2.1.0");
                 WriteReleaseDll("latest", "nvngx_dlssg.dll", "310.2.1.0");
                 WriteManifest(
-                    "\"nvngx_dlss.dll\": { \"version\": \"310.2.1.0\", \"url\": \"" + ReleaseUrl + "download/v310.2.1/nvngx_dlss.dll\", \"sha256\": \"" + dlssSha256 + "\" }",
-                    "\"nvngx_dlssg.dll\": { \"version\": \"310.2.1.0\", \"url\": \"" + ReleaseUrl + "latest/download/nvngx_dlssg.dll\" }",
-                    "\"nvngx_dlssd.dll\": { \"version\": \"310.2.1.0\", \"url\": \"" + ReleaseUrl + "latest/download/nvngx_dlssd.dll\", \"sha256\": \"" + new string('a', 64) + "\" }");
+                    Entry("nvngx_dlss.dll", "310.2.1.0", "download/v310.2.1/nvngx_dlss.dll", dlssSha256),
+                    Entry("nvngx_dlssg.dll", "310.2.1.0", "latest/download/nvngx_dlssg.dll", null),
+                    Entry("nvngx_dlssd.dll", "310.2.1.0", "latest/download/nvngx_dlssd.dll", new string('a', 64)));
                 List<ScannedFile> installed = new List<ScannedFile>
                 {
                     Installed(game.Combine("nvngx_dlss.dll"), "3.7.10.0"),
@@ -57,8 +57,8 @@ namespace dlss_updater.Tests
             {
                 string sha256 = WriteReleaseDll("v310.3.0", "nvngx_dlssd.dll", "310.3.0.0");
                 WriteManifest(
-                    "\"nvngx_dlss.dll\": { \"version\": \"310.3.0.0\", \"url\": \"" + ReleaseUrl + "download/v310.3.0/nvngx_dlss.dll\", \"sha256\": \"" + sha256 + "\" }",
-                    "\"nvngx_dlssd.dll\": { \"version\": \"310.3.0.0\", \"url\": \"" + ReleaseUrl + "download/v310.3.0/nvngx_dlssd.dll\", \"sha256\": \"" + sha256 + "\" }");
+                    Entry("nvngx_dlss.dll", "310.3.0.0", "download/v310.3.0/nvngx_dlss.dll", sha256),
+                    Entry("nvngx_dlssd.dll", "310.3.0.0", "download/v310.3.0/nvngx_dlssd.dll", sha256));
                 List<ScannedFile> installed = new List<ScannedFile>
                 {
                     // Compared with the pinned legacy 1.3.2.0 release, not skipped against 310.x.
@@ -83,7 +83,7 @@ namespace dlss_updater.Tests
             using (TempFolder game = new TempFolder())
             {
                 WriteReleaseDll("v310.4.0", "nvngx_dlss.dll", "310.4.0.0");
-                WriteManifest("\"nvngx_dlss.dll\": { \"version\": \"310.4.0.0\", \"url\": \"" + ReleaseUrl + "download/v310.4.0/nvngx_dlss.dll\", \"sha256\": \"" + new string('b', 64) + "\" }");
+                WriteManifest(Entry("nvngx_dlss.dll", "310.4.0.0", "download/v310.4.0/nvngx_dlss.dll", new string('b', 64)));
                 List<ScannedFile> installed = new List<ScannedFile> { Installed(game.Combine("nvngx_dlss.dll"), "3.1.0.0") };
                 byte[] before = File.ReadAllBytes(installed[0].Path);
 
@@ -95,7 +95,7 @@ namespace dlss_updater.Tests
                 Assert.Empty(BackupScanner.FindBackupFiles(game.Path));
 
                 // No sha256 in the manifest and no asset of that name in the release.
-                WriteManifest("\"nvngx_dlssd.dll\": { \"version\": \"310.4.0.0\", \"url\": \"" + ReleaseUrl + "latest/download/nvngx_dlssd.dll\" }");
+                WriteManifest(Entry("nvngx_dlssd.dll", "310.4.0.0", "latest/download/nvngx_dlssd.dll", null));
                 await Assert.ThrowsAsync<InvalidDataException>(() => GameFolderUpdateService.UpdateAsync(installed, false));
             }
         }
@@ -106,7 +106,7 @@ namespace dlss_updater.Tests
             using (TempFolder game = new TempFolder())
             {
                 string sha256 = WriteReleaseDll("v310.5.0", "nvngx_dlss.dll", "310.5.0.0");
-                WriteManifest("\"nvngx_dlss.dll\": { \"version\": \"310.5.0.0\", \"url\": \"" + ReleaseUrl + "download/v310.5.0/nvngx_dlss.dll\", \"sha256\": \"" + sha256 + "\" }");
+                WriteManifest(Entry("nvngx_dlss.dll", "310.5.0.0", "download/v310.5.0/nvngx_dlss.dll", sha256));
                 Assert.Equal(1, (await GameFolderUpdateService.UpdateAsync(new List<ScannedFile> { Installed(game.Combine("first", "nvngx_dlss.dll"), "3.5.0.0") }, false)).UpdatedFiles);
 
                 // With the release file gone, only the cache can serve the second run.
@@ -129,6 +129,12 @@ namespace dlss_updater.Tests
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(server.ReleaseFolder, tag)).FullName, fileName);
             TestFiles.WriteVersionedDll(path, version);
             return Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+        }
+
+        private static string Entry(string fileName, string version, string releasePath, string sha256)
+        {
+            return "\"" + fileName + "\": { \"version\": \"" + version + "\", \"url\": \"" + ReleaseUrl + releasePath + "\""
+                + (sha256 == null ? string.Empty : ", \"sha256\": \"" + sha256 + "\"") + " }";
         }
 
         private void WriteManifest(params string[] entries)
