@@ -13,10 +13,10 @@ namespace dlss_updater.Services
     [DataContract]
     internal sealed class DlssReleaseAsset
     {
-        [DataMember(Name = "version", IsRequired = true)]
+        [DataMember(Name = "version")]
         public string Version { get; set; }
 
-        [DataMember(Name = "url", IsRequired = true)]
+        [DataMember(Name = "url")]
         public string Url { get; set; }
 
         /// <summary>
